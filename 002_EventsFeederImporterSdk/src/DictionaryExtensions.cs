@@ -16,7 +16,7 @@ namespace EventsFeederImporter.Sdk
         public static T GetValueOrDefault<T>(
             this IDictionary<string, object> dictionary,
             string key,
-            T defaultValue)
+            T defaultValue = default)
         {
             if (dictionary.TryGetValue(key, out object outValue))
             {

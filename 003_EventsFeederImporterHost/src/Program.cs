@@ -45,7 +45,7 @@ namespace EventsFeederImporter.Host
             // Blocks until the service or console run ends.
             return (int)HostFactory.Run(x =>
             {
-                x.SetServiceName("Event Importer");
+                x.SetServiceName("EventImporter");
                 x.SetDisplayName("Event Importer");
                 x.SetDescription("Event Importer");
                 x.EnablePauseAndContinue();

@@ -185,9 +185,9 @@ namespace EventsFeederImporter.Configuration
                 if (string.IsNullOrEmpty(choice)) continue;
 
                 Traze.PVerbose(new { delimiter = choice });
-                if (choice == "c") return MessageDelimiters.CR;
-                if (choice == "l") return MessageDelimiters.LF;
-                if (choice == "r") return MessageDelimiters.CRLF;
+                if (choice == "c") return MessageDelimiters.Cr;
+                if (choice == "l") return MessageDelimiters.Lf;
+                if (choice == "r") return MessageDelimiters.CrLf;
             }
         }
 

@@ -38,6 +38,17 @@ namespace System
         }
 
         /// <summary>
+        /// The same as the overload above, written to the global Log.Logger.
+        /// </summary>
+        public static void PVerbose(Object param = null,
+            [CallerMemberName]String name = null,
+            [CallerFilePath]string sourceFilePath = "",
+            [CallerLineNumber]int sourceLineNumber = 0)
+        {
+            PVerbose(Log.Logger, param, name, sourceFilePath, sourceLineNumber);
+        }
+
+        /// <summary>
         /// Logs only the calling member's name, without the file or line that the other levels
         /// include.
         /// </summary>

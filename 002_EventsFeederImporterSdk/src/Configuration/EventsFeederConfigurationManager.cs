@@ -291,7 +291,7 @@ namespace EventsFeederImporter.Sdk.Configuration
                         FullPath = localDiskConfigOption.DropFolder,
                         FileExtension = localDiskConfigOption.FileExtension,
                         FileSplitFormat = ldo != null
-                                            ? (ldo.FileSplitFormat == LocalDiskConfigurationFileSplitFormat.Hour ? "1h" : "1m")
+                                            ? (ldo.FileSplitFormat == FileSplitMode.Hour ? "1h" : "1m")
                                             : "1m",
                         FileSizeLimitInBytes = ldo?.FileSizeLimitInBytes ?? 102400,
                         DirectoryMaxSizeInMb = ldo?.DirectoryMaxSizeInMb ?? 1024,

@@ -13,6 +13,6 @@ namespace EventsFeederImporter.Sdk.Delivery
         /// </summary>
         /// <param name="message">The message.</param>
         /// <returns>A tuple containing the extracted event messages and processing result.</returns>
-        (IReadOnlyCollection<string> events, EventMessageProcessResult result) GetEventsFromMessage(Microsoft.Azure.ServiceBus.Message message);
+        (IReadOnlyCollection<string> Events, EventMessageProcessResult EventMessageProcessResult) GetEventsFromMessage(Microsoft.Azure.ServiceBus.Message message);
     }
 }

@@ -2,6 +2,7 @@
  * Channel that accepts every batch and discards it; it always reports success unless the base
  * policy intervenes.
  */
+using System;
 using System.Collections.Generic;
 
 namespace EventsFeederImporter.Sdk.Delivery.Channels

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using EventsFeederImporter.Sdk.Delivery.Channels;
 using Serilog;

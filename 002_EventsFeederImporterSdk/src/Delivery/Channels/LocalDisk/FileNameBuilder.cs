@@ -5,7 +5,6 @@
  * out. A new window resets the counter, and an oversized file in the same window increments it.
  * Both cases raise NewFile.
  */
-using EventsFeederImporter.Sdk.Metadata;
 
 using Serilog;
 

@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using Newtonsoft.Json.Linq;
+
+namespace EventsFeederImporter.Tests
+{
+    /// <summary>
+    /// A temporary folder holding a copy of the shipped configuration.json, edited by the test.
+    /// </summary>
+    public sealed class TestFolder : IDisposable
+    {
+        public TestFolder()
+        {
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "efi-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path);
+            Directory.CreateDirectory(Events);
+            File.Copy(System.IO.Path.Combine(AppContext.BaseDirectory, "configuration.json"), ConfigurationPath);
+            Edit(c => c["Delivery"][0]["Channels"][0]["Configuration"]["fullPath"] = Events);
+        }
+
+        public string Path { get; }
+        public string Events => System.IO.Path.Combine(Path, "events");
+        public string ConfigurationPath => System.IO.Path.Combine(Path, "configuration.json");
+
+        public JObject Configuration => JObject.Parse(File.ReadAllText(ConfigurationPath));
+
+        public void Edit(Action<JObject> edit)
+        {
+            var configuration = Configuration;
+            edit(configuration);
+            File.WriteAllText(ConfigurationPath, configuration.ToString());
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Path, true); } catch (IOException) { }
+        }
+    }
+}
