@@ -336,7 +336,7 @@ namespace EventsFeederImporter.Configuration
             Stack<char> pass = new Stack<char>();
             char chr= '\0'; // actual key char
 
-            while ((chr = Console.ReadKey(true).KeyChar) != ENTER)
+            while ((chr = Console.ReadKey(true).KeyChar) != ENTER && chr != '\n')
             {
                 if (chr == BACKSP)
                 {

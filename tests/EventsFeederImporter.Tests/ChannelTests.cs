@@ -76,15 +76,15 @@ namespace EventsFeederImporter.Tests
         public async Task Syslog_sends_over_tls12_with_a_client_certificate_from_file()
         {
             var certs = Path.Combine(Repository.Root, "stubs", "PlatformStandIn", "certs");
-            var serverCertificate = new X509Certificate2(Path.Combine(certs, "server.pfx"), "standin");
+            var serverCertificate = new X509Certificate2(Path.Combine(certs, "server.pfx"), "");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            X509Certificate clientCertificate = null;
+            string clientCertificate = null;
             var received = Task.Run(async () =>
             {
                 using (var client = await listener.AcceptTcpClientAsync())
-                using (var tls = new SslStream(client.GetStream(), false, (s, certificate, chain, errors) => { clientCertificate = certificate; return certificate != null; }))
+                using (var tls = new SslStream(client.GetStream(), false, (s, certificate, chain, errors) => { clientCertificate = certificate?.Subject; return certificate != null; }))
                 {
                     tls.AuthenticateAsServer(serverCertificate, true, SslProtocols.Tls12, false);
                     return new StreamReader(tls).ReadToEnd();
@@ -100,8 +100,51 @@ namespace EventsFeederImporter.Tests
 
             Assert.True(result.IsSuccess, result.Exception?.Message);
             Assert.EndsWith(" - secret event\0", await received);
-            Assert.Contains("CN=importer-client", clientCertificate.Subject);
+            Assert.Contains("CN=importer-client", clientCertificate);
             listener.Stop();
+        }
+    }
+
+    public class LocalDiskAndKafkaChannelTests
+    {
+        static Channel Create(string type, object configuration) =>
+            ChannelsFactory.Create(new[] { new ChannelConfiguration { Type = type, Name = type + "1", Configuration = JObject.FromObject(configuration) } }).Single();
+
+        [Fact]
+        public void LocalDisk_names_files_by_minute_window_splits_big_files_and_deletes_the_oldest()
+        {
+            using (var folder = new TestFolder())
+            {
+                File.WriteAllBytes(Path.Combine(folder.Events, "20000101-00.log"), new byte[600 * 1024]);
+                File.WriteAllBytes(Path.Combine(folder.Events, "20000101-01.log"), new byte[600 * 1024]);
+                var before = DateTime.Now;
+                var channel = Create("LocalDisk", new { fullPath = folder.Events, fileSplitFormat = "15m", fileSizeLimitInBytes = 102400, directoryMaxSizeInMb = 1, fileExtension = "log" });
+                Assert.False(File.Exists(Path.Combine(folder.Events, "20000101-00.log")));
+                Assert.True(File.Exists(Path.Combine(folder.Events, "20000101-01.log")));
+
+                var big = new string('x', 110 * 1024);
+                Assert.True(channel.DeliverEvents(new[] { big }).IsSuccess);
+                Assert.True(channel.DeliverEvents(new[] { "after the limit" }).IsSuccess);
+
+                Func<DateTime, string> window = d => $"{d:yyyyMMdd-HH}{d.Minute / 15 * 15:00}";
+                var name = new[] { window(before), window(DateTime.Now) }.First(n => File.Exists(Path.Combine(folder.Events, n + ".log")));
+                Assert.Equal(big + Environment.NewLine, File.ReadAllText(Path.Combine(folder.Events, name + ".log")));
+                Assert.Equal("after the limit" + Environment.NewLine, File.ReadAllText(Path.Combine(folder.Events, name + "-(000001).log")));
+            }
+        }
+
+        [Fact]
+        public void Kafka_produces_each_event_to_the_topic_and_fails_the_batch_when_the_broker_is_gone()
+        {
+            using (var broker = new KafkaMockBroker("events"))
+            {
+                var channel = Create("Kafka", new { BootstrapServers = new[] { broker.BootstrapServers }, TopicName = "events" });
+                Assert.True(channel.DeliverEvents(new[] { "k1", "", "k2" }).IsSuccess);
+                Assert.Equal(new[] { "k1", "k2" }, broker.Read(2).OrderBy(m => m));
+
+                broker.Dispose();
+                Assert.False(channel.DeliverEvents(new[] { "k3" }).IsSuccess);
+            }
         }
     }
 

@@ -10,6 +10,9 @@ using EventsFeederImporter.Sdk;
 using EventsFeederImporter.Sdk.AccessControl;
 using EventsFeederImporter.Sdk.AuthService;
 using EventsFeederImporter.Sdk.Configuration;
+using EventsFeederImporter.Sdk.Delivery;
+using EventsFeederImporter.Sdk.Delivery.Compression;
+using Microsoft.Azure.ServiceBus;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -105,6 +108,27 @@ namespace EventsFeederImporter.Tests
             {
                 listener.Close();
             }
+        }
+
+        [Fact]
+        public void Extractor_decompresses_gzip_by_magic_bytes_and_deflate_by_header_and_dead_letters_unknown_encodings()
+        {
+            var extractor = new MessageEventsExtractor();
+            var text = Encoding.UTF8.GetBytes("l1\r\nl2\n\nl3");
+
+            var gzip = extractor.GetEventsFromMessage(new Message(new GZipCompressor().Compress(text)));
+            Assert.Equal(new[] { "l1", "l2", "l3" }, gzip.Events);
+
+            var deflated = new Message(new DeflateCompressor().Compress(text));
+            deflated.UserProperties["X-Content-Encoding"] = "deflate";
+            Assert.Equal(new[] { "l1", "l2", "l3" }, extractor.GetEventsFromMessage(deflated).Events);
+            Assert.Equal(text, new DeflateCompressor().Decompress(new DeflateCompressor().Compress(text)));
+
+            var unknown = new Message(text);
+            unknown.UserProperties["X-Content-Encoding"] = "br";
+            var result = extractor.GetEventsFromMessage(unknown);
+            Assert.Null(result.Events);
+            Assert.Equal(EventMessageResult.DeadLetter, result.EventMessageProcessResult.Result);
         }
 
         public static int FreePort()
