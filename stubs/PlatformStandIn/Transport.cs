@@ -110,8 +110,9 @@ sealed class TlsListener : TransportListener
 }
 
 /// <summary>
-/// AMQP transport over read/write functions. Once the AMQP header and the open frame are written it sends
-/// an empty frame every 100 ms: Mono's TLS holds the client's writes while the client waits to read.
+/// AMQP transport over read/write functions. Once the AMQP header is written it sends an empty frame every
+/// 100 ms: Mono's TLS holds the client's writes while the client waits to read. Starting at the header (not the
+/// open) matters: the client's open can be held while it waits for ours, and we only send ours after reading its.
 /// </summary>
 sealed class PipeTransport : TransportBase
 {
@@ -122,7 +123,7 @@ sealed class PipeTransport : TransportBase
     readonly string remote;
     readonly SemaphoreSlim writeLock = new(1);
     readonly Timer timer;
-    int phase; // 0: before AMQP header, 1: header written, 2: open written (heartbeats on)
+    int phase; // 0: before AMQP header (SASL), 1: header written (heartbeats on), 2: open written
 
     public PipeTransport(Func<byte[], int, int, Task<int>> read, Func<byte[], int, int, Task> write, Action close, string remote)
         : base("pipe")
@@ -191,7 +192,7 @@ sealed class PipeTransport : TransportBase
 
     void Beat()
     {
-        if (phase != 2 || !writeLock.Wait(0)) return;
+        if (phase == 0 || !writeLock.Wait(0)) return;
         try { write(EmptyFrame, 0, EmptyFrame.Length).Wait(); }
         catch (Exception) { timer.Dispose(); }
         finally { writeLock.Release(); }

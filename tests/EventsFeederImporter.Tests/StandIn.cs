@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using EventsFeederImporter.Sdk.AuthService;
 using EventsFeederImporter.Sdk.Configuration;
 using Newtonsoft.Json.Linq;
@@ -36,13 +37,18 @@ namespace EventsFeederImporter.Tests
         {
             var request = new HttpRequestMessage(HttpMethod.Post, $"{Url}/control/topics/{topic}/subscriptions/importer/messages") { Content = new ByteArrayContent(body) };
             if (contentEncoding != null) request.Headers.Add("X-Content-Encoding", contentEncoding);
-            Http.SendAsync(request).Result.EnsureSuccessStatusCode();
+            Sync(() => Http.SendAsync(request)).EnsureSuccessStatusCode();
         }
 
         public static JObject[] Messages(string topic) =>
-            JArray.Parse(Http.GetStringAsync($"{Url}/control/messages").Result).Cast<JObject>().Where(m => (string)m["topic"] == topic).ToArray();
+            JArray.Parse(Sync(() => Http.GetStringAsync($"{Url}/control/messages"))).Cast<JObject>().Where(m => (string)m["topic"] == topic).ToArray();
 
-        public static void Post(string path) => Http.PostAsync(Url + path, new StringContent("")).Result.EnsureSuccessStatusCode();
+        public static void Post(string path) => Sync(() => Http.PostAsync(Url + path, new StringContent(""))).EnsureSuccessStatusCode();
+
+        /// <summary>
+        /// Waits for the call away from the test's synchronization context, which async tests run on.
+        /// </summary>
+        static T Sync<T>(Func<Task<T>> call) => Task.Run(call).Result;
 
         /// <summary>
         /// Waits until the messages of the topic reach the given states, in order of sequence number.
@@ -64,8 +70,8 @@ namespace EventsFeederImporter.Tests
         public static void SaveRefreshToken(TestFolder folder, string customerId)
         {
             var manager = new EventsFeederConfigurationManager(folder.ConfigurationPath);
-            var tokens = new PandaAuthServiceClient(new HttpClient(), manager.ReadConfiguration().PandaAuthService)
-                .ExchangeUserCredentialForAccessTokenAsync(User, Password, "pac.siemfeeder.readonly." + customerId).Result;
+            var client = new PandaAuthServiceClient(new HttpClient(), manager.ReadConfiguration().PandaAuthService);
+            var tokens = Sync(() => client.ExchangeUserCredentialForAccessTokenAsync(User, Password, "pac.siemfeeder.readonly." + customerId));
             manager.UpdateConfiguration(new EventsFeederConfigurationOptions { OAuthTokens = tokens });
         }
     }
