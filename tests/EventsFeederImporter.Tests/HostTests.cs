@@ -59,7 +59,7 @@ namespace EventsFeederImporter.Tests
         }
 
         [Fact]
-        public async Task Every_event_reaches_local_disk_kafka_and_syslog()
+        public void Every_event_reaches_local_disk_kafka_and_syslog()
         {
             using (var folder = new TestFolder())
             using (var broker = new KafkaMockBroker("events"))
@@ -80,7 +80,9 @@ namespace EventsFeederImporter.Tests
                     StandIn.WaitFor("siemfeeder-" + id, "completed");
                     Assert.Equal(new[] { "a", "b" }, DeliveredLines(folder));
                     Assert.Equal(new[] { "a", "b" }, broker.Read(2).OrderBy(m => m));
-                    var received = new[] { await syslog.ReceiveAsync(), await syslog.ReceiveAsync() }.Select(r => Encoding.UTF8.GetString(r.Buffer)).ToArray();
+                    syslog.Client.ReceiveTimeout = 30000;
+                    var sender = new IPEndPoint(IPAddress.Any, 0);
+                    var received = new[] { syslog.Receive(ref sender), syslog.Receive(ref sender) }.Select(Encoding.UTF8.GetString).ToArray();
                     Assert.Matches(@"^<134>1 .* - a\n$", received[0]);
                     Assert.Matches(@"^<134>1 .* - b\n$", received[1]);
                 }
@@ -175,7 +177,7 @@ namespace EventsFeederImporter.Tests
         }
 
         [Fact]
-        public async Task Device_code_flow_waits_for_approval_then_returns_tokens()
+        public async Task Device_code_flow_waits_for_approval_then_returns_tokens_and_stops_on_an_expired_code()
         {
             using (var folder = new TestFolder())
             {
@@ -189,6 +191,9 @@ namespace EventsFeederImporter.Tests
                 var issued = await tokens;
                 Assert.False(string.IsNullOrEmpty(issued.AccessToken));
                 Assert.False(string.IsNullOrEmpty(issued.RefreshToken));
+
+                // A used device code has expired: polling stops with the auth error.
+                await Assert.ThrowsAsync<EventsFeederImporter.Sdk.PandaEventsFeederException>(() => client.GetDeviceAccessTokenAsync(code.DeviceCode));
             }
         }
     }

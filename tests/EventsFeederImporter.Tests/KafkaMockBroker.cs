@@ -15,6 +15,8 @@ namespace EventsFeederImporter.Tests
         private readonly Process _kcat;
         private readonly List<string> _messages = new List<string>();
 
+        static KafkaMockBroker() => ThreadPool.SetMinThreads(64, 64);
+
         public KafkaMockBroker(string topic)
         {
             _kcat = Process.Start(new ProcessStartInfo("kcat", $"-C -t {topic} -b localhost:1 -X test.mock.num.brokers=1 -d mock -o beginning -u")

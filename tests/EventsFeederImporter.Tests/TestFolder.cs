@@ -9,6 +9,12 @@ namespace EventsFeederImporter.Tests
     /// </summary>
     public sealed class TestFolder : IDisposable
     {
+        /// <summary>
+        /// Under Mono each child program's output reader holds a pool thread; enough threads keep
+        /// the tests' own calls from waiting behind them.
+        /// </summary>
+        static TestFolder() => System.Threading.ThreadPool.SetMinThreads(64, 64);
+
         public TestFolder()
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "efi-" + Guid.NewGuid().ToString("N"));

@@ -299,8 +299,12 @@ namespace EventsFeederImporter.Sdk.AuthService
 
                 if (oAuthErrorMessage != null && oAuthErrorMessage.Code != "authorization_pending")
                 {
-                    throw response.Exception;
+                    throw new PandaEventsFeederException($"{Resources.ErrorRequestingForDeviceAuthorization} ({oAuthErrorMessage.Code})");
                 }
+            }
+            catch (PandaEventsFeederException)
+            {
+                throw;
             }
             catch (Exception)
             {
