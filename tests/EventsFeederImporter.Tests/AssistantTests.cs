@@ -24,13 +24,15 @@ namespace EventsFeederImporter.Tests
         {
             if (!File.Exists(Path.Combine(folder.Path, "EventsFeederImporter.ConfigAssistant.exe")))
                 Program.CopyTo(folder);
-            var script = Process.Start(new ProcessStartInfo("script", $"-qfec \"mono EventsFeederImporter.ConfigAssistant.exe; sleep {linger}\" /dev/null")
+            var start = new ProcessStartInfo("script", $"-qfec \"mono EventsFeederImporter.ConfigAssistant.exe; sleep {linger}\" /dev/null")
             {
                 WorkingDirectory = folder.Path,
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
-            });
+            };
+            start.EnvironmentVariables["TERM"] = "xterm";
+            var script = Process.Start(start);
             script.StandardInput.Write(keys);
             script.StandardInput.Flush();
             return script;

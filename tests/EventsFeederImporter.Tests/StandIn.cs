@@ -94,8 +94,9 @@ namespace EventsFeederImporter.Tests
         {
             CopyTo(folder);
             // In a pseudo-terminal, as in a user's terminal: Mono handles Ctrl+C only there.
-            // A terminal type too: with TERM=dumb (as CI may run) Mono's console leaves Ctrl+C to the default, which kills it.
-            var start = new ProcessStartInfo("script", $"-qfec \"mono {exe}\" /dev/null") { WorkingDirectory = folder.Path, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+            // Mono itself in the foreground (exec), not a shell that Ctrl+C kills, and a terminal type too:
+            // with TERM=dumb Mono's console leaves Ctrl+C to the default, which kills it.
+            var start = new ProcessStartInfo("script", $"-qfec \"exec mono {exe}\" /dev/null") { WorkingDirectory = folder.Path, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
             start.EnvironmentVariables["TERM"] = "xterm";
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
