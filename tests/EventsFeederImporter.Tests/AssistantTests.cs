@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -24,15 +23,7 @@ namespace EventsFeederImporter.Tests
         {
             if (!File.Exists(Path.Combine(folder.Path, "EventsFeederImporter.ConfigAssistant.exe")))
                 Program.CopyTo(folder);
-            var start = new ProcessStartInfo("script", $"-qfec \"mono EventsFeederImporter.ConfigAssistant.exe; sleep {linger}\" /dev/null")
-            {
-                WorkingDirectory = folder.Path,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["TERM"] = "xterm";
-            var script = Process.Start(start);
+            var script = Process.Start(Program.InTerminal(folder, $"mono EventsFeederImporter.ConfigAssistant.exe; sleep {linger}"));
             script.StandardInput.Write(keys);
             script.StandardInput.Flush();
             return script;
@@ -45,7 +36,7 @@ namespace EventsFeederImporter.Tests
                 var output = script.StandardOutput.ReadToEnd();
                 script.WaitForExit();
                 StopHost(folder);
-                return Regex.Replace(output, @"\x1b\[[0-9;?]*[a-zA-Z=>]|\x1b[=>]", "");
+                return Program.Plain(output);
             }
         }
 

@@ -90,14 +90,29 @@ namespace EventsFeederImporter.Tests
                 File.Copy(file, Path.Combine(folder.Path, Path.GetFileName(file)));
         }
 
+        /// <summary>
+        /// The command in a pseudo-terminal, as in a user's terminal: Mono handles Ctrl+C only there,
+        /// and only with a terminal type (with TERM=dumb its console reads no keys and leaves Ctrl+C
+        /// to the default, which kills it).
+        /// </summary>
+        public static ProcessStartInfo InTerminal(TestFolder folder, string command)
+        {
+            var start = new ProcessStartInfo("script", $"-qfec \"{command}\" /dev/null") { WorkingDirectory = folder.Path, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            start.EnvironmentVariables["TERM"] = "xterm";
+            return start;
+        }
+
+        /// <summary>
+        /// Terminal output without its escape sequences.
+        /// </summary>
+        public static string Plain(string output) => Regex.Replace(output, @"\x1b\[[0-9;?]*[a-zA-Z=>]|\x1b[=>]", "");
+
         public Program(TestFolder folder, string exe = "EventsFeederImporter.Host.exe")
         {
             CopyTo(folder);
-            // In a pseudo-terminal, as in a user's terminal: Mono handles Ctrl+C only there.
-            // Mono itself in the foreground (exec), not a shell that Ctrl+C kills, and a terminal type too:
-            // with TERM=dumb Mono's console leaves Ctrl+C to the default, which kills it.
-            var start = new ProcessStartInfo("script", $"-qfec \"exec mono {exe}\" /dev/null") { WorkingDirectory = folder.Path, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
-            start.EnvironmentVariables["TERM"] = "xterm";
+            // Mono itself in the foreground (exec), not a shell that Ctrl+C kills.
+            var start = InTerminal(folder, $"exec mono {exe}");
+            start.RedirectStandardError = true;
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
@@ -105,7 +120,7 @@ namespace EventsFeederImporter.Tests
             _process.BeginErrorReadLine();
         }
 
-        public string Output { get { lock (_output) return Regex.Replace(_output.ToString(), @"\x1b\[[0-9;?]*[a-zA-Z=>]|\x1b[=>]", ""); } }
+        public string Output { get { lock (_output) return Plain(_output.ToString()); } }
 
         public void WaitForOutput(string text, int seconds = 60)
         {
