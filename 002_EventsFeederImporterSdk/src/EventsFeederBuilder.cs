@@ -36,7 +36,7 @@ namespace EventsFeederImporter.Sdk
                 UseProxy = true,
                 PreAuthenticate = true,
                 UseDefaultCredentials = false,
-                Credentials = new System.Net.NetworkCredential(configuration.Proxy.Proxy_User, configuration.Proxy.Proxy_User_Password_URL_Encoded),
+                Credentials = new System.Net.NetworkCredential(configuration.Proxy.Proxy_User, configuration.Proxy.Proxy_User_Password),
                 Proxy = configuration.Proxy.ToWebProxy()
             };
             if (configuration.DisableCertificateValidation)

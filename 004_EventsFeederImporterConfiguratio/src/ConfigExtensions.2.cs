@@ -301,7 +301,7 @@ namespace EventsFeederImporter.Configuration
                 UseProxy = true,
                 PreAuthenticate = true,
                 UseDefaultCredentials = false,
-                Credentials = new System.Net.NetworkCredential(pObjProxy.Proxy_User, pObjProxy.Proxy_User_Password_URL_Encoded),
+                Credentials = new System.Net.NetworkCredential(pObjProxy.Proxy_User, pObjProxy.Proxy_User_Password),
                 Proxy = pObjProxy.ToWebProxy()
             };
 

@@ -306,7 +306,7 @@ namespace EventsFeederImporter.Configuration
                 handler.PreAuthenticate = true;
                 handler.UseDefaultCredentials = false;
 
-                handler.Credentials = new NetworkCredential(pObjProxy.Proxy_User, pObjProxy.Proxy_User_Password_URL_Encoded);
+                handler.Credentials = new NetworkCredential(pObjProxy.Proxy_User, pObjProxy.Proxy_User_Password);
                 handler.Proxy = pObjProxy.ToWebProxy();
             }
             if (configuration.DisableCertificateValidation)

@@ -192,19 +192,23 @@ namespace EventsFeederImporter.Configuration
         }
 
         /// <summary>
-        /// Repeats the prompt until the operator enters something other than blank or whitespace.
-        /// The raw text, including any ":port", is returned for the caller to split.
+        /// Repeats the prompt until the operator enters something other than blank or whitespace,
+        /// with at most one ":port" that is a number. The raw text, including any ":port", is
+        /// returned for the caller to split.
         /// </summary>
         static string GetServerHost()
         {
             Traze.PVerbose();
 
             string dns;
+            string[] tokens;
+            // A port that is not a number, or more than one colon, is asked again.
             do
             {
                 XConsole.YellowLine("Enter the host name and port that the Syslog server listens to (domain/IP and port): ");
                 dns = XConsole.ReadLineCyan();
-            } while (string.IsNullOrWhiteSpace(dns));
+                tokens = (dns ?? string.Empty).Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+            } while (string.IsNullOrWhiteSpace(dns) || tokens.Length > 2 || (tokens.Length == 2 && !int.TryParse(tokens[1], out _)));
 
             Traze.PVerbose(new { serverEndpoint = dns });
 

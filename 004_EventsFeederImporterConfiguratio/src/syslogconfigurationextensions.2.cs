@@ -35,8 +35,8 @@ namespace EventsFeederImporter.Configuration
             MessageTransportProtocol transport;
             if (serverHost.Length > 1)
             {
-                // int.Parse throws on a non-numeric port such as "host:abc", and nothing catches
-                // it here; the range is not checked either.
+                // GetServerHost asks again for a non-numeric port such as "host:abc"; the range is
+                // not checked.
                 port = int.Parse(serverHost[1]);
                 transport = GetTransportProtocol();                
             }
@@ -190,12 +190,15 @@ namespace EventsFeederImporter.Configuration
         {
             Traze.PVerbose(Log.Logger);
             string host;
+            string[] parts;
+            // A port that is not a number, or more than one colon, is asked again.
             do
             {
                 XConsole.YellowLine(
                     "Enter the host name and port that the Syslog server listens to (domain/IP and port): ");
                 host = XConsole.ReadLineCyan();
-            } while (String.IsNullOrWhiteSpace(host));
+                parts = (host ?? String.Empty).Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+            } while (String.IsNullOrWhiteSpace(host) || parts.Length > 2 || (parts.Length == 2 && !int.TryParse(parts[1], out _)));
 
             Traze.PVerbose(Log.Logger, new {host});
             return host;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using EventsFeederImporter.Sdk.Configuration;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -72,14 +73,16 @@ namespace EventsFeederImporter.Tests
             using (var folder = new TestFolder())
             {
                 var channels = folder.Configuration["Delivery"].ToString();
-                var output = Run(folder, "yyproxy.example:3128\ryproxyuser\rproxypass\rwapikey1\racc1\raccess1\rsecret1\rxjn");
+                var output = Run(folder, "yyproxy.example:3128\ryproxyuser\rproxy&pass\rwapikey1\racc1\raccess1\rsecret1\rxjn");
                 var configuration = folder.Configuration;
                 var proxy = configuration["Proxy"];
                 Assert.Equal("proxy.example", (string)proxy["Proxy"]);
                 Assert.Equal(3128, (int)proxy["Proxy_Port"]);
                 Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes("proxyuser")), (string)proxy["PUS"]);
-                Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes("proxypass")), (string)proxy["PUPS"]);
-                Assert.DoesNotContain("proxypass", File.ReadAllText(folder.ConfigurationPath));
+                Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes("proxy&pass")), (string)proxy["PUPS"]);
+                Assert.DoesNotContain("proxy&pass", File.ReadAllText(folder.ConfigurationPath));
+                var webProxy = proxy.ToObject<ProxyConfiguration>().ToWebProxy();
+                Assert.Equal("proxy&pass", webProxy.Credentials.GetCredential(webProxy.GetProxy(new Uri("http://platform.example/")), "Basic").Password);
                 Assert.Equal("AmqpWebSockets", (string)configuration["AzureServiceBus"]["TransportType"]);
                 Assert.True((bool)configuration["WESSplatform"]);
                 Assert.Equal("j", (string)configuration["WESSConfiguration"]["SelectedRegion"]);
@@ -113,10 +116,11 @@ namespace EventsFeederImporter.Tests
                 var drop = Path.Combine(folder.Path, "drop");
                 Directory.CreateDirectory(drop);
                 StandIn.Put("siemfeeder-" + id, Encoding.UTF8.GetBytes("saved"));
+                folder.Edit(c => c.Remove("Delivery"));
                 var keys = $"ync{StandIn.User}\r{StandIn.Password}\r{id}\r" +
                            $"yf\r/does/not/exist\r{drop}\rlog\r" +
                            $"yxk{broker.BootstrapServers}\revents\rn\r" +
-                           $"ys5\r127.0.0.1:{port}\rt\rn\rr\rn";
+                           $"ys5\r127.0.0.1:abc\r127.0.0.1:{port}\rt\rn\rr\rn";
                 using (var script = Start(folder, keys, 120))
                 {
                     StandIn.WaitFor("siemfeeder-" + id, "completed");

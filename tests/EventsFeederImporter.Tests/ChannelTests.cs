@@ -13,6 +13,7 @@ using EventsFeederImporter.Sdk.Configuration;
 using EventsFeederImporter.Sdk.Delivery.Channels;
 using EventsFeederImporter.Sdk.Delivery.Channels.Syslog;
 using Newtonsoft.Json.Linq;
+using Polly.CircuitBreaker;
 using Xunit;
 
 namespace EventsFeederImporter.Tests
@@ -68,8 +69,13 @@ namespace EventsFeederImporter.Tests
             }
             listener.Stop();
 
-            var refused = SyslogChannel(Syslog(MessageTransportProtocol.Tcp, port, MessageFormats.Rfc3164, MessageDelimiters.CrLf)).DeliverEvents(new[] { "lost" });
+            var closed = SyslogChannel(Syslog(MessageTransportProtocol.Tcp, port, MessageFormats.Rfc3164, MessageDelimiters.CrLf));
+            var refused = closed.DeliverEvents(new[] { "lost" });
             Assert.False(refused.IsSuccess);
+            // Five failed batches in a row suspend the channel: the sixth is not even tried.
+            for (var i = 0; i < 4; i++)
+                closed.DeliverEvents(new[] { "lost" });
+            Assert.IsAssignableFrom<BrokenCircuitException>(closed.DeliverEvents(new[] { "lost" }).Exception);
         }
 
         [Fact]

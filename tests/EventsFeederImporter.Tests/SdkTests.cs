@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -41,6 +42,23 @@ namespace EventsFeederImporter.Tests
                 folder.Edit(c => c["Delivery"][0]["Channels"] = new JArray());
                 var error = Assert.Throws<PandaEventsFeederException>(() => new EventsFeederBuilder(new EventsFeederConfigurationManager(folder.ConfigurationPath)).Create());
                 Assert.Contains("No channels configured", error.Message);
+            }
+        }
+
+        [Fact]
+        public void Channel_options_are_saved_into_the_noop_formatter_and_leave_the_others()
+        {
+            using (var folder = new TestFolder())
+            {
+                folder.Edit(c => ((JArray)c["Delivery"]).Insert(0, new JObject { ["Type"] = "Other", ["Name"] = "other", ["Channels"] = new JArray() }));
+                new EventsFeederConfigurationManager(folder.ConfigurationPath).UpdateConfiguration(new EventsFeederConfigurationOptions
+                {
+                    DeliveryChannels = new Dictionary<string, object> { ["LocalDisk"] = new EventsFeederConfigurationOptions.LocalDiskConfigOptions { DropFolder = folder.Events, FileExtension = "txt" } }
+                });
+                var delivery = folder.Configuration["Delivery"];
+                Assert.Equal(new[] { "other", "Default" }, delivery.Select(f => (string)f["Name"]));
+                Assert.Empty(delivery[0]["Channels"]);
+                Assert.Equal("txt", (string)delivery[1]["Channels"].Single()["Configuration"]["fileExtension"]);
             }
         }
 

@@ -120,17 +120,16 @@ namespace EventsFeederImporter.Sdk.Configuration
         private static LocalDiskChannelConfiguration GetLocalDiskConfig(FormatterConfiguration pObjConfg)
         {
             // Only the first LocalDisk channel is looked at. The ?. guards cover the case where no
-            // channel of this type exists, and the result is then null. Channels itself must be
-            // non-null here.
-            return pObjConfg.Channels.Where(c => c.Type == "LocalDisk")?.FirstOrDefault()?.Configuration.ToObject<LocalDiskChannelConfiguration>();
+            // channel of this type exists, or no channels at all, and the result is then null.
+            return pObjConfg.Channels?.Where(c => c.Type == "LocalDisk")?.FirstOrDefault()?.Configuration.ToObject<LocalDiskChannelConfiguration>();
         }
         private static SyslogChannelConfiguration GetSyslogConfig(FormatterConfiguration pObjConfg)
         {
-            return pObjConfg.Channels.Where(c => c.Type == "Syslog")?.FirstOrDefault()?.Configuration.ToObject<SyslogChannelConfiguration>();
+            return pObjConfg.Channels?.Where(c => c.Type == "Syslog")?.FirstOrDefault()?.Configuration.ToObject<SyslogChannelConfiguration>();
         }
         private static KafkaQueueChannelConfiguration GetKafkaConfig(FormatterConfiguration pObjConfg)
         {
-            return pObjConfg.Channels.Where(c => c.Type == "Kafka")?.FirstOrDefault()?.Configuration.ToObject<KafkaQueueChannelConfiguration>();
+            return pObjConfg.Channels?.Where(c => c.Type == "Kafka")?.FirstOrDefault()?.Configuration.ToObject<KafkaQueueChannelConfiguration>();
         }
         #endregion //Private Methods
 
@@ -213,13 +212,13 @@ namespace EventsFeederImporter.Sdk.Configuration
 
             if (options.DeliveryChannels != null && options.DeliveryChannels.Any())
             {
-                // Only the first formatter entry is used as the base for channel updates, whatever
-                // its Type.
-                var noOpFormatterConfiguration = configuration.Delivery?.FirstOrDefault();
+                // The first NoOp formatter entry is used as the base for channel updates; other
+                // formatters are left as they are.
+                var noOpFormatterConfiguration = configuration.Delivery?.FirstOrDefault(f => f.Type == "NoOp");
                 if (noOpFormatterConfiguration == null)
                 {
-                    // With no delivery section yet, a NoOp formatter named "Default" is created to
-                    // hold the channels.
+                    // With no NoOp formatter yet, one named "Default" is created to hold the
+                    // channels.
                     noOpFormatterConfiguration = new FormatterConfiguration
                     {
                         Type = "NoOp",

@@ -180,7 +180,7 @@ namespace EventsFeederImporter.Sdk.Configuration
                 Address = Proxy_Uri,
                 BypassProxyOnLocal = false,
                 UseDefaultCredentials = false,
-                Credentials = new NetworkCredential(Proxy_User, Proxy_User_Password_URL_Encoded)
+                Credentials = new NetworkCredential(Proxy_User, Proxy_User_Password)
             };
         }
     }

@@ -163,7 +163,8 @@ namespace EventsFeederImporter.Sdk.ServiceBus
         #region Private Methods
         /// <summary>
         /// Authorization failures and disposed-client errors stop the client and ask the owner to
-        /// reconfigure. Every other error is logged and thrown again.
+        /// reconfigure, unless the client was already stopped. Every other error is logged and
+        /// thrown again.
         /// </summary>
         private async Task OnExceptionReceived(ExceptionReceivedEventArgs exceptionReceivedEventArgs)
         {
@@ -174,6 +175,13 @@ namespace EventsFeederImporter.Sdk.ServiceBus
                 exceptionReceivedEventArgs.Exception is ObjectDisposedException ||
                 exceptionReceivedEventArgs.Exception.GetType().Name.Contains("Unauthorized"))
             {
+                // A client that StopAsync closed or cleared was stopped on purpose, so its errors
+                // start nothing again.
+                if (_subscriptionClient == null || _subscriptionClient.IsClosedOrClosing)
+                {
+                    return;
+                }
+
                 if (exceptionReceivedEventArgs.Exception is ObjectDisposedException)
                 {
                     _log.PInfo($"[{GetType().Name}] Azure Service Bus client disposed. Reconfiguring...");

@@ -3,9 +3,9 @@
  * hands each received message to a caller-supplied processor, then settles it by completing,
  * abandoning or dead-lettering it according to the returned result. StartAsync closes any previous
  * subscription client before building a new one, so calling it again reconnects, and StopAsync
- * closes and drops the client. Authorization and disposed-client errors raised by the pump lead to
- * StopAsync followed by the reconfiguration callback that the last StartAsync stored, so
- * StartAsync must have run before such an error can be handled.
+ * closes and drops the client. Authorization and disposed-client errors raised by the pump of a
+ * client that was not stopped lead to StopAsync followed by the reconfiguration callback that the
+ * last StartAsync stored, so StartAsync must have run before such an error can be handled.
  */
 using System;
 using System.Net;
@@ -167,7 +167,7 @@ namespace EventsFeederImporter.Sdk.ServiceBus
       /// <summary>
       /// Authorization failures are matched by exact type and also by type name, so authorization
       /// exception types not listed here are caught too; these and disposed-client errors are
-      /// handled by reconnecting instead of failing.
+      /// handled by reconnecting instead of failing, unless the client was stopped.
       /// </summary>
       private async Task OnExceptionReceived(ExceptionReceivedEventArgs exceptionReceivedEventArgs)
       {
@@ -178,6 +178,13 @@ namespace EventsFeederImporter.Sdk.ServiceBus
              exceptionReceivedEventArgs.Exception is ObjectDisposedException ||
              exceptionReceivedEventArgs.Exception.GetType().Name.Contains("Unauthorized"))
          {
+            // A client that StopAsync closed or cleared was stopped on purpose, so its errors start
+            // nothing again.
+            if (_subscriptionClient == null || _subscriptionClient.IsClosedOrClosing)
+            {
+               return;
+            }
+
             if (exceptionReceivedEventArgs.Exception is ObjectDisposedException)
             {
                PInfo(_log, $"[{GetType().Name}] Azure Service Bus client disposed. Reconfiguring...");

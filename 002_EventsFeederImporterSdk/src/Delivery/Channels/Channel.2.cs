@@ -21,11 +21,12 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels {
 
             Name = name;
 
-            // After 5 consecutive exceptions thrown inside the executed delegate, the circuit
+            // After 5 consecutive failed deliveries (exceptions or Error results), the circuit
             // opens for 600 seconds (10 minutes) and every call fails fast until a half-open trial
             // call succeeds.
             _breaker = Policy<ChannelDeliveryResult>
                 .Handle<Exception>()
+                .OrResult(r => !r.IsSuccess)
                 .CircuitBreaker(5,
                                 TimeSpan.FromSeconds(Convert.ToDouble(600)),
                                 OnBreak,
@@ -47,26 +48,32 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels {
         /// Delivers events.
         /// </summary>
         public ChannelDeliveryResult DeliverEvents(IReadOnlyCollection<string> events) {
-            // The delegate catches every exception and turns it into an Error result, so the
-            // breaker sees only handled results and no exception ever reaches it from this
-            // delegate.
-            return _breaker.Execute(()=>{
-                try {
-                    _log.PVerbose(new { events });
-                    DeliverEventsCore(events);
-                    var result=ChannelDeliveryResult.Success();
-                    _log.PVerbose(result);
-                    return result;
-                }
-                catch(Polly.CircuitBreaker.BrokenCircuitException ex) {
-                    _log.PError(ex.GetMesages(), ex);
-                    return ChannelDeliveryResult.Error(ex);
-                }
-                catch(Exception ex) {
-                    _log.PError($"    [{Name}]-[{GetType().Name}] Error delivering events. {ex.Message}",ex);
-                    return ChannelDeliveryResult.Error(ex);
-                }
-            });
+            // The delegate catches every exception and turns it into an Error result, which the
+            // breaker counts as a failure; while the circuit is open Execute throws
+            // BrokenCircuitException, caught below.
+            try {
+                return _breaker.Execute(()=>{
+                    try {
+                        _log.PVerbose(new { events });
+                        DeliverEventsCore(events);
+                        var result=ChannelDeliveryResult.Success();
+                        _log.PVerbose(result);
+                        return result;
+                    }
+                    catch(Polly.CircuitBreaker.BrokenCircuitException ex) {
+                        _log.PError(ex.GetMesages(), ex);
+                        return ChannelDeliveryResult.Error(ex);
+                    }
+                    catch(Exception ex) {
+                        _log.PError($"    [{Name}]-[{GetType().Name}] Error delivering events. {ex.Message}",ex);
+                        return ChannelDeliveryResult.Error(ex);
+                    }
+                });
+            }
+            catch(Polly.CircuitBreaker.BrokenCircuitException ex) {
+                _log.PError(ex.GetMesages(), ex);
+                return ChannelDeliveryResult.Error(ex);
+            }
         }
 
         /// <summary>

@@ -29,10 +29,10 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels
             }
             Name = name;
 
-            // The policy handles any exception and is configured to open after five consecutive
-            // handled exceptions, then stay open for ten minutes before it lets a trial call
-            // through.
-            _breaker = Policy<ChannelDeliveryResult>.Handle<Exception>()
+            // The policy counts any exception and any error result, and opens after five
+            // consecutive failed deliveries, then stays open for ten minutes before it lets a
+            // trial call through.
+            _breaker = Policy<ChannelDeliveryResult>.Handle<Exception>().OrResult(r => !r.IsSuccess)
                 .CircuitBreaker(5, TimeSpan.FromMinutes(10), OnBreak, OnReset, OnHalfOpen);
         }
 
@@ -40,30 +40,40 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels
 
         public ChannelDeliveryResult DeliverEvents(IReadOnlyCollection<string> events)
         {
-            // The delegate catches every exception itself and returns Error(ex), so callers get a
-            // result object back rather than a thrown delivery failure.
-            return _breaker.Execute(() =>
+            // The delegate catches every exception itself and returns Error(ex), which the breaker
+            // counts; while the circuit is open Execute throws BrokenCircuitException, caught
+            // below. Either way callers get a result object back rather than a thrown delivery
+            // failure.
+            try
             {
-                try
+                return _breaker.Execute(() =>
                 {
-                    _log.PVerbose(new { events });
-                    DeliverEventsCore(events);
-                    var result = ChannelDeliveryResult.Success();
-                    _log.PVerbose(result);
-                    return result;
-                }
-                catch (BrokenCircuitException ex)
-                {
-                    _log.PError(ex.GetMesages(), ex);
-                    return ChannelDeliveryResult.Error(ex);
-                }
-                catch (Exception ex)
-                {
-                    _log.PError(string.Format("    [{0}]-[{1}] Error delivering events. {2}",
-                       Name, GetType().Name, ex.Message), ex);
-                    return ChannelDeliveryResult.Error(ex);
-                }
-            });
+                    try
+                    {
+                        _log.PVerbose(new { events });
+                        DeliverEventsCore(events);
+                        var result = ChannelDeliveryResult.Success();
+                        _log.PVerbose(result);
+                        return result;
+                    }
+                    catch (BrokenCircuitException ex)
+                    {
+                        _log.PError(ex.GetMesages(), ex);
+                        return ChannelDeliveryResult.Error(ex);
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.PError(string.Format("    [{0}]-[{1}] Error delivering events. {2}",
+                           Name, GetType().Name, ex.Message), ex);
+                        return ChannelDeliveryResult.Error(ex);
+                    }
+                });
+            }
+            catch (BrokenCircuitException ex)
+            {
+                _log.PError(ex.GetMesages(), ex);
+                return ChannelDeliveryResult.Error(ex);
+            }
         }
 
         private void OnBreak(DelegateResult<ChannelDeliveryResult> result, TimeSpan durationOfBreak, Context context)

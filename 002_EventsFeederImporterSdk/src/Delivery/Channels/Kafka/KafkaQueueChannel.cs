@@ -53,11 +53,9 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.Kafka
                 producer.Produce(Configuration.TopicName, new Message<Null, string>
                 {
                     Value = strItem
-                }, MessageDeliveryHandler);
-                // Post-increment means the first flush comes after max+2 messages. With the
-                // default of 1, that is the third message, and later flushes come every max+2
-                // messages after that.
-                if (iIterationCount++ > iMaxIterations)
+                }, result => MessageDeliveryHandler(producer, result));
+                // A flush comes after every max messages; with the default of 1, after each one.
+                if (++iIterationCount >= iMaxIterations)
                 {
                     producer.Flush(TimeSpan.FromSeconds(1));
                     iIterationCount = 0;
@@ -73,7 +71,7 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.Kafka
                 producer.Produce(Configuration.TopicName, new Message<Null, string>
                 {
                     Value = strItem
-                }, MessageDeliveryHandler);
+                }, result => MessageDeliveryHandler(producer, result));
             }
         }
 
@@ -87,29 +85,51 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.Kafka
                 .SetErrorHandler(ErrorHandler)
                 .Build())
             {
-                // Dictionary.Add throws if an entry with the same hash code is still present, for
-                // example during a concurrent delivery.
-                _ColProducersErrors.Add(producer.GetHashCode(), (false, string.Empty));
+                // An error or log callback may already have made this producer's entry; it is kept.
+                lock (_ColProducersErrors)
+                {
+                    if (!_ColProducersErrors.ContainsKey(producer.GetHashCode()))
+                    {
+                        _ColProducersErrors.Add(producer.GetHashCode(), (false, string.Empty));
+                    }
+                }
                 _log.PVerbose($"Hash {producer.GetHashCode()}");
-                // A null setting counts as true, so flushed sending is the default. Only an
-                // explicit false skips the periodic flushes.
-                if (Configuration.FailProtectedSending != false)
+                try
                 {
-                    _FlushedProduce(producer, events);
+                    // A null setting counts as true, so flushed sending is the default. Only an
+                    // explicit false skips the periodic flushes.
+                    if (Configuration.FailProtectedSending != false)
+                    {
+                        _FlushedProduce(producer, events);
+                    }
+                    else
+                    {
+                        _NonFlushedProduce(producer, events);
+                    }
+                    // The final flush waits up to ten seconds so delivery reports and error callbacks
+                    // can run before the error entry is read.
+                    producer.Flush(TimeSpan.FromSeconds(10));
                 }
-                else
+                catch
                 {
-                    _NonFlushedProduce(producer, events);
+                    // A throwing Produce or Flush leaves no entry behind either.
+                    lock (_ColProducersErrors)
+                    {
+                        _ColProducersErrors.Remove(producer.GetHashCode());
+                    }
+                    throw;
                 }
-                // The final flush waits up to ten seconds so delivery reports and error callbacks
-                // can run before the error entry is read.
-                producer.Flush(TimeSpan.FromSeconds(10));
                 // An error recorded by the log or error handler during this delivery fails the
                 // whole batch. The entry is removed first so the next delivery starts clean.
-                if (_ColProducersErrors[producer.GetHashCode()].fError)
+                (bool fError, string strError) objProducerError;
+                lock (_ColProducersErrors)
+                {
+                    objProducerError = _ColProducersErrors[producer.GetHashCode()];
+                }
+                if (objProducerError.fError)
                 {
                     _log.PVerbose(_ColProducersErrors);
-                    string strError = _ColProducersErrors[producer.GetHashCode()].strError;
+                    string strError = objProducerError.strError;
                     lock (_ColProducersErrors)
                     {
                         _ColProducersErrors.Remove(producer.GetHashCode());
@@ -173,18 +193,19 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.Kafka
             _log.PVerbose(pObjLog);
         }
 
-        private void MessageDeliveryHandler(DeliveryReport<Null, string> result)
+        private void MessageDeliveryHandler(IProducer<Null, string> pObjProducer, DeliveryReport<Null, string> result)
         {
             _log.PVerbose(new { result });
             if (result.Error.IsError)
             {
                 string strErrorMessage = $"Error delivering message: {result.Error.Reason} {Environment.NewLine} {result.Message.Value}";
                 _log.PError(strErrorMessage);
-                // Outside Windows, a failed message report is only logged and does not mark the
-                // producer's error entry.
+                // Outside Windows, a failed message report marks the producer's error entry, which
+                // fails the batch after the final flush.
                 if(OperatingSystem.Current.IsWindows) {
                     throw new BrokenCircuitException(strErrorMessage);
                 }
+                _ErrorHandler(pObjProducer, strErrorMessage);
             }
             _log.PVerbose($"[{GetType().Name}] Message delivered to partition offset: {result.TopicPartitionOffset}");
         }

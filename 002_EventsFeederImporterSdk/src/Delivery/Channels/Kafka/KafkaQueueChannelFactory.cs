@@ -29,12 +29,12 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.Kafka
         private KafkaQueueChannelConfiguration ParseConfiguration(JToken metadata)
         {
             _log.PVerbose((object)null);
-            // With empty metadata, configuration or BootstrapServers may be null, and the Any call
-            // below would then throw a null reference exception rather than a validation error.
-            var configuration = metadata.ToObject<KafkaQueueChannelConfiguration>();
+            // With empty metadata, configuration or BootstrapServers may be null; both give the
+            // BootstrapServers validation error below.
+            var configuration = metadata?.ToObject<KafkaQueueChannelConfiguration>();
             try
             {
-                if (!configuration.BootstrapServers.Any())
+                if (configuration?.BootstrapServers == null || !configuration.BootstrapServers.Any())
                 {
                     throw new InvalidOperationException("[BootstrapServers] is required, you must set at least one server endpoint.");
                 }
