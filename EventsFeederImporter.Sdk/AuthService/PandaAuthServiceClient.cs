@@ -79,8 +79,7 @@ namespace EventsFeederImporter.Sdk.AuthService
             }
 
             var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            var tokenInfo = TokensInfo.FromJObject(JObject.Parse(content));
-            return tokenInfo;
+            return TokensInfo.FromJObject(JObject.Parse(content));
         }
 
         public async Task<DeviceUserCodeResponse> DeviceAuthorizationAsync(string scopes)
@@ -117,9 +116,7 @@ namespace EventsFeederImporter.Sdk.AuthService
 
             var content = await response.Content.ReadAsStringAsync();
 
-            var result = DeviceUserCodeResponse.Deserialize(content);
-
-            return result;
+            return DeviceUserCodeResponse.Deserialize(content);
         }
 
         public async Task<TokensInfo> GetDeviceAccessTokenAsync(string deviceCode)

@@ -6,6 +6,6 @@ namespace EventsFeederImporter.Sdk.Configuration
         /// <summary>
         /// Default of -1 unless the file sets it.
         /// </summary>
-        public int MaxRetries { get; set; } = -1;
+        public int MaxRetries { get; set; } = Constants.Retries.DefaultMaxRetries;
     }
 }

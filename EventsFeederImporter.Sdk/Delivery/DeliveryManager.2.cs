@@ -39,9 +39,7 @@ namespace EventsFeederImporter.Sdk.Delivery
             }
             _log.PInfo($"[{GetType().Name}] Delivering message {message.SystemProperties.SequenceNumber}...");
 
-            var tuple = _messageEventsExtractor.GetEventsFromMessage(message);
-            var events = tuple.Events;
-            var response = tuple.EventMessageProcessResult;
+            var (events, response) = _messageEventsExtractor.GetEventsFromMessage(message);
 
             // Null events mean the extractor has already decided how to settle the message, so its
             // result is returned as is.

@@ -51,10 +51,9 @@ namespace EventsFeederImporter.Sdk.Delivery
                 if (decompressor == null)
                 {
                     _log.PError($"[{GetType().Name}] No decompressor found for Content-Encoding: {contentEncoding}");
-                    var response = EventMessageProcessResult.DeadLetter($"No decompressor found for Content-Encoding: {contentEncoding}");
                     // An unknown encoding cannot be decoded on a later try, so the message goes to
                     // the dead-letter queue instead of being retried.
-                    return (null, response);
+                    return (null, EventMessageProcessResult.DeadLetter($"No decompressor found for Content-Encoding: {contentEncoding}"));
                 }
 
                 decompressed = decompressor.Decompress(data);
@@ -84,7 +83,7 @@ namespace EventsFeederImporter.Sdk.Delivery
             bool isGzipped = content.Length >= 2 && content[0] == 0x1f && content[1] == 0x8b;
             if (isGzipped)
             {
-                return "gzip";
+                return GZipCompressor.Format;
             }
 
             return null;

@@ -34,25 +34,19 @@ namespace EventsFeederImporter.Sdk.Delivery.Certs
             // closed here.
             var certStore = ClientCertificateStore.GetStore(StoreLocation.LocalMachine);
             // Returns null when the thumbprint is blank or no valid certificate matches.
-            var certificate = certStore.GetClientCertificate(ClientCertificateThumbprint);
-
-            return certificate;
+            return certStore.GetClientCertificate(ClientCertificateThumbprint);
         }
 
         public X509Certificate2Collection Get509Certificate2Collection(string ClientCertificateThumbprint)
         {
             var certStore = ClientCertificateStore.GetStore(StoreLocation.LocalMachine);
             // Unlike the single-certificate lookup, a blank thumbprint is not rejected here.
-            var certificateCollection = certStore.GetCertificateCollectionFromStore(ClientCertificateThumbprint);
-
-            return certificateCollection;
+            return certStore.GetCertificateCollectionFromStore(ClientCertificateThumbprint);
         }
 
         public X509Certificate2Collection Get509Certificate2Collection(string certFileLocation, string password)
         {
-            var certificateCollection = new X509Certificate2Collection(Get509Certificate2(certFileLocation, password));
-
-            return certificateCollection;
+            return new X509Certificate2Collection(Get509Certificate2(certFileLocation, password));
         }
 
         public X509Certificate2 Get509Certificate2(string certFileLocation, string password)

@@ -67,9 +67,7 @@ namespace EventsFeederImporter.Sdk.Delivery.Certs
         {
             _x509Store.Open(OpenFlags.ReadOnly);
 
-            X509Certificate2Collection certCollection = _x509Store.Certificates.Find(X509FindType.FindByThumbprint, certificateThumbprint, true);
-
-            return certCollection;
+            return _x509Store.Certificates.Find(X509FindType.FindByThumbprint, certificateThumbprint, true);
         }
 
         #endregion

@@ -33,7 +33,7 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels
             // consecutive failed deliveries, then stays open for ten minutes before it lets a
             // trial call through.
             _breaker = Policy<ChannelDeliveryResult>.Handle<Exception>().OrResult(r => !r.IsSuccess)
-                .CircuitBreaker(5, TimeSpan.FromMinutes(10), OnBreak, OnReset, OnHalfOpen);
+                .CircuitBreaker(Constants.CircuitBreaker.BreakAfterConsecutiveExceptions, TimeSpan.FromSeconds(Constants.CircuitBreaker.DurationOfBreakInSeconds), OnBreak, OnReset, OnHalfOpen);
         }
 
         public string Name { get; }

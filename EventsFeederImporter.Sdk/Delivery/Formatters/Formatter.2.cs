@@ -34,8 +34,8 @@ namespace EventsFeederImporter.Sdk.Delivery.Formatters
             _breaker = Policy<IReadOnlyCollection<string>>
                          .Handle<Exception>()
                          .CircuitBreaker(
-                            5, 
-                            TimeSpan.FromSeconds(600),
+                            Constants.CircuitBreaker.BreakAfterConsecutiveExceptions,
+                            TimeSpan.FromSeconds(Constants.CircuitBreaker.DurationOfBreakInSeconds),
                             OnBreak, 
                             OnReset, 
                             OnHalfOpen);

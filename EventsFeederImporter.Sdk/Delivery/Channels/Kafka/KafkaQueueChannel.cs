@@ -35,7 +35,7 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.Kafka
             _log.PInfo($"Channel: [{Name}] of type [{GetType().Name}]");
             _log.PInfo($"  BootstrapServers: {string.Join(",", Configuration.BootstrapServers)}");
             _log.PInfo($"  TopicName: {Configuration.TopicName}");
-            _log.PInfo($"  SecureProtocol: {string.Join(", ", Configuration.SecurityProtocol.ToString())}");
+            _log.PInfo($"  SecureProtocol: {Configuration.SecurityProtocol}");
         }
 
         /// <summary>

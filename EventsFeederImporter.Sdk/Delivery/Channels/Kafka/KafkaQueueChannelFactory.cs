@@ -28,7 +28,7 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.Kafka
 
         private KafkaQueueChannelConfiguration ParseConfiguration(JToken metadata)
         {
-            _log.PVerbose((object)null);
+            _log.PVerbose();
             // With empty metadata, configuration or BootstrapServers may be null; both give the
             // BootstrapServers validation error below.
             var configuration = metadata?.ToObject<KafkaQueueChannelConfiguration>();

@@ -57,8 +57,7 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.LocalDisk
         {
             var date = Now();
             var fileName = GetCurrentFileName(date);
-            var filePath = GetCurrentFilePath(fileName);
-            return filePath;
+            return GetCurrentFilePath(fileName);
         }
 
 

@@ -20,8 +20,7 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.LocalDisk
 
         static LocalDiskChannelConfiguration()
         {
-            var formats = new[] { "1h", "30m", "15m", "10m", "5m", "1m" };
-            SupportedFileSplitFormats = new HashSet<string>(formats, StringComparer.InvariantCultureIgnoreCase);
+            SupportedFileSplitFormats = new HashSet<string>(new[] { "1h", "30m", "15m", "10m", "5m", "1m" }, StringComparer.InvariantCultureIgnoreCase);
         }
 
         private readonly ILogger _log = Log.Logger;
@@ -88,11 +87,9 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.LocalDisk
             }
 
             // Only "1h" ends in h, so Hour mode never uses windows.
-            var formatUnit = fileSplitFormat.EndsWith("h", StringComparison.InvariantCultureIgnoreCase)
+            FileSplitFormat = fileSplitFormat.EndsWith("h", StringComparison.InvariantCultureIgnoreCase)
                 ? FileSplitMode.Hour
                 : FileSplitMode.Minute;
-
-            FileSplitFormat = formatUnit;
 
             // Strips the unit letter: "30m" gives 30, and "1h" gives 1.
             var number = int.Parse(fileSplitFormat.Substring(0, fileSplitFormat.Length - 1));

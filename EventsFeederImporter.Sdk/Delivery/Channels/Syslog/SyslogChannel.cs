@@ -69,16 +69,16 @@ namespace EventsFeederImporter.Sdk.Delivery.Channels.Syslog
                     // ClientCertificateLocation with the decoded password.
                     if (Configuration.CertLoadSource!=null)
                     {
-                        X509Certificate2Collection _509Certificates;
+                        X509Certificate2Collection clientCertificates;
                         if (Configuration.CertLoadSource == SyslogCertificateLoadSource.CertStore)
                         {
-                            _509Certificates = ClientCertificateLocator.GetLocator().Get509Certificate2Collection(Configuration.ClientCertificateThumbprint);
+                            clientCertificates = ClientCertificateLocator.GetLocator().Get509Certificate2Collection(Configuration.ClientCertificateThumbprint);
                         }
                         else
                         {
-                            _509Certificates = ClientCertificateLocator.GetLocator().Get509Certificate2Collection(Configuration.ClientCertificateLocation, Configuration.ClientCertificatePassword);
+                            clientCertificates = ClientCertificateLocator.GetLocator().Get509Certificate2Collection(Configuration.ClientCertificateLocation, Configuration.ClientCertificatePassword);
                         }
-                        sender.WithClientCertificateAuthentication(_509Certificates);
+                        sender.WithClientCertificateAuthentication(clientCertificates);
                     }
                 }
             }
