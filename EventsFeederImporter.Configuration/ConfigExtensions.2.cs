@@ -77,13 +77,12 @@ namespace EventsFeederImporter.Configuration
                 Dictionary<string, object> deliveryChannelsDictionary = GetDeliveryChannels();
                 XConsole.BlankLine(1);
 
-                bool useSandBox = false;
                 EventsFeederConfigurationOptions oEventsFeederConfigOptions = new EventsFeederConfigurationOptions()
                 {
                     transportType = proxyConfigurationSetUp.getTranportType(proxyConfiguration),
                     OAuthTokens = oTokensInfo,
                     OAuthScope = sScope,
-                    UnattendedMode = useSandBox,
+                    UnattendedMode = false,
                     DeliveryChannels = deliveryChannelsDictionary,
                     Proxy = proxyConfiguration,
                     IsInit = true
@@ -96,10 +95,10 @@ namespace EventsFeederImporter.Configuration
                 Console.ForegroundColor = cDefault;
                 return true;
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                System.Traze.PError(Log.Logger, $"Error trying to update the initial configuration: [{x.Message}]", x);
-                XConsole.RedLine("Something went wrong:", x.Message, "Press [Enter] key to exit.");
+                System.Traze.PError(Log.Logger, $"Error trying to update the initial configuration: [{ex.Message}]", ex);
+                XConsole.RedLine("Something went wrong:", ex.Message, "Press [Enter] key to exit.");
                 XConsole.BlankLine(1);
                 return false;
             }
@@ -129,19 +128,16 @@ namespace EventsFeederImporter.Configuration
                 {
                     // Delivery target LocalDisk
                     // Local Folder
-                    EventsFeederConfigurationOptions.LocalDiskConfigOptions localDiskOptions = LocalDiskConfigurationExtensions.GetLocalDiskOptions();
-                    deliveryChannels["LocalDisk"] = localDiskOptions;
+                    deliveryChannels["LocalDisk"] = LocalDiskConfigurationExtensions.GetLocalDiskOptions();
                 }
                 else if (sDeliveryTarget == deliveryTargetKAFKA)
                 {
                     // Delivery target Kafka
-                    EventsFeederConfigurationOptions.KafkaConfigOptions kafkaOptions = KafkaConfigurationExtensions.GetKafkaOptions();
-                    deliveryChannels["Kafka"] = kafkaOptions;
+                    deliveryChannels["Kafka"] = KafkaConfigurationExtensions.GetKafkaOptions();
                 }
                 else if (sDeliveryTarget == deliveryTargetSYSLOG)
                 {
-                    EventsFeederConfigurationOptions.SyslogConfigOptions syslogOptions = SyslogConfigurationExtensions.GetSyslogOptions();
-                    deliveryChannels["Syslog"] = syslogOptions;
+                    deliveryChannels["Syslog"] = SyslogConfigurationExtensions.GetSyslogOptions();
                 }
 
                 Console.ForegroundColor = ConsoleColor.Yellow;
@@ -275,7 +271,7 @@ namespace EventsFeederImporter.Configuration
                     .yellow("[").cyan("K").yellow("]afka topic/queue, or ")
                     .yellow("[").cyan("S").yellow("]yslog server: ");
                 cki = XConsole.ReadKeyCyan();
-            } while (!new string[] { "K", "F", "S" }.Contains(cki.KeyChar.ToString().ToUpper()));
+            } while (!new string[] { deliveryTargetKAFKA, deliveryTargetLOCALDISK, deliveryTargetSYSLOG }.Contains(cki.KeyChar.ToString().ToUpper()));
 
             System.Traze.PVerbose(Log.Logger, new { cki });
 
@@ -296,7 +292,7 @@ namespace EventsFeederImporter.Configuration
             }
 
 
-            HttpClientHandler _httpClienthandler = pObjProxy == null ? new HttpClientHandler() : new HttpClientHandler()
+            HttpClientHandler httpClientHandler = pObjProxy == null ? new HttpClientHandler() : new HttpClientHandler()
             {
                 UseProxy = true,
                 PreAuthenticate = true,
@@ -307,14 +303,14 @@ namespace EventsFeederImporter.Configuration
 
             if (configuration.DisableCertificateValidation)
             {
-                _httpClienthandler.ServerCertificateCustomValidationCallback =
+                httpClientHandler.ServerCertificateCustomValidationCallback =
                     (message, certificate, chain, errorType) =>
                     {
                         return true;
                     };
             }
 
-            TokensInfo oTokensInfo = new PandaAuthServiceClient(new HttpClient(_httpClienthandler),
+            TokensInfo oTokensInfo = new PandaAuthServiceClient(new HttpClient(httpClientHandler),
                 configuration.PandaAuthService).ExchangeUserCredentialForAccessTokenAsync(userName, userPassword, scope).GetAwaiter().GetResult();
 
             XConsole.YellowLine("Tokens renewed.");
@@ -356,7 +352,7 @@ namespace EventsFeederImporter.Configuration
                 }
                 else if (!FILTERED.Any(x => x == chr))
                 {
-                    pass.Push((char)chr);
+                    pass.Push(chr);
                     Console.Write(mask);
                 }
             }

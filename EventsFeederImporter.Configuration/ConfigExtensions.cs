@@ -351,7 +351,7 @@ namespace EventsFeederImporter.Configuration
                 else if (FILTERED.Count(x => chr == x) > 0) { }
                 else
                 {
-                    pass.Push((char)chr);
+                    pass.Push(chr);
                     System.Console.Write(mask);
                 }
             }

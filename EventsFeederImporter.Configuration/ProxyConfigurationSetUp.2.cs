@@ -103,13 +103,13 @@ namespace EventsFeederImporter.Configuration
                     _xcon.yellow("You did not enter a port number. Event Importer will use the default web port ")
                          .yellow(hostname == null ? "<host>" : $"{hostname}")
                          .yellow(":")
-                         .cyanLine("80");
-                    return string.Join(":",hostname,"80");
+                         .cyanLine(ProxyConfiguration.HTTP_DEFULT_PORT.ToString());
+                    return string.Join(":", hostname, ProxyConfiguration.HTTP_DEFULT_PORT);
                 }
 
                 // Only the text after the first colon is parsed; "host:abc" or an out-of-range
                 // port loops back to the prompt.
-                if (int.TryParse(hostname.Split(':')[1].ToString(), out int port))
+                if (int.TryParse(hostname.Split(':')[1], out int port))
                 {
                     // Accepts 1 to 65534; 0 and 65535 both re-prompt.
                     if (port > 0 && port < 65535)

@@ -29,7 +29,6 @@ namespace EventsFeederImporter.Configuration
             Traze.PVerbose();
 
             var messageFormat = GetMessageFormat();
-            MessageDelimiters? messageDelimiter = default;
 
             var tokens = GetServerHost().Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
             var serverDns = tokens[0];
@@ -53,7 +52,7 @@ namespace EventsFeederImporter.Configuration
 
             // These defaults (no TLS, no certificate source, null strings) are what the result
             // carries whenever the TCP branch below does not replace them.
-            var useSslProtocol = SecurityProtocols.None;
+            var securityProtocol = SecurityProtocols.None;
             SyslogCertificateLoadSource? certLoadSource = default;
             string thumbprint = default;
             string certLocation = default;
@@ -62,10 +61,10 @@ namespace EventsFeederImporter.Configuration
             // SecurityProtocols.None.
             if (transportProtocol == MessageTransportProtocol.Tcp)
             {
-                useSslProtocol = GetSslProtocols();
+                securityProtocol = GetSslProtocols();
 
                 // Handle client cert conditions
-                if (useSslProtocol != SecurityProtocols.None)
+                if (securityProtocol != SecurityProtocols.None)
                 {
                     certLoadSource = GetClientCertificateLoadSource();
                     // A null source means the operator declined client certificate authentication,
@@ -88,7 +87,7 @@ namespace EventsFeederImporter.Configuration
             }
 
             // The delimiter is asked last, after the transport and certificate questions.
-            messageDelimiter = GetMessageDelimiter();
+            var messageDelimiter = GetMessageDelimiter();
             // The logged summary includes the certificate location but leaves out the thumbprint
             // and password.
             Traze.PVerbose(JsonExtensions.Jsonize(new
@@ -98,20 +97,18 @@ namespace EventsFeederImporter.Configuration
                 Host = serverDns,
                 Port = port,
                 TransportProtocol = transportProtocol,
-                SecureProtocols = useSslProtocol,
+                SecureProtocols = securityProtocol,
                 ClientCertificateLocation = certLocation
             }, Formatting.Indented));
 
-            // messageDelimiter always holds a value here, because GetMessageDelimiter returns only
-            // on a recognised answer, so the cast from the nullable type does not throw.
             return new EventsFeederConfigurationOptions.SyslogConfigOptions
             {
                 MessageFormat = messageFormat,
-                MessageDelimiter = (MessageDelimiters)messageDelimiter,
+                MessageDelimiter = messageDelimiter,
                 Host = serverDns,
                 Port = port,
                 TransportProtocol = transportProtocol,
-                SecureProtocols = useSslProtocol,
+                SecureProtocols = securityProtocol,
 
                 CertLoadSource = certLoadSource,
                 ClientCertificateThumbprint = thumbprint,
