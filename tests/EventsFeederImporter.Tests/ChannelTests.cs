@@ -20,10 +20,10 @@ namespace EventsFeederImporter.Tests
 {
     public class ChannelTests
     {
-        static Channel SyslogChannel(SyslogChannelConfiguration configuration) =>
+        static Channel CreateSyslogChannel(SyslogChannelConfiguration configuration) =>
             ChannelsFactory.Create(new[] { new ChannelConfiguration { Type = "Syslog", Name = "Syslog" + configuration.Port, Configuration = JObject.FromObject(configuration) } }).Single();
 
-        static SyslogChannelConfiguration Syslog(MessageTransportProtocol transport, int port, MessageFormats format, MessageDelimiters delimiter) =>
+        static SyslogChannelConfiguration SyslogConfiguration(MessageTransportProtocol transport, int port, MessageFormats format, MessageDelimiters delimiter) =>
             new SyslogChannelConfiguration("127.0.0.1", port)
             {
                 TransportProtocol = transport,
@@ -41,7 +41,7 @@ namespace EventsFeederImporter.Tests
             using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
                 var port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-                var result = SyslogChannel(Syslog(MessageTransportProtocol.Udp, port, MessageFormats.Rfc5424, MessageDelimiters.Lf)).DeliverEvents(new[] { "first", " ", "second" });
+                var result = CreateSyslogChannel(SyslogConfiguration(MessageTransportProtocol.Udp, port, MessageFormats.Rfc5424, MessageDelimiters.Lf)).DeliverEvents(new[] { "first", " ", "second" });
 
                 Assert.True(result.IsSuccess);
                 var first = Encoding.UTF8.GetString((await udp.ReceiveAsync()).Buffer);
@@ -59,7 +59,7 @@ namespace EventsFeederImporter.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             var accepted = listener.AcceptTcpClientAsync();
 
-            var result = SyslogChannel(Syslog(MessageTransportProtocol.Tcp, port, MessageFormats.Rfc3164, MessageDelimiters.CrLf)).DeliverEvents(new[] { "one", "two" });
+            var result = CreateSyslogChannel(SyslogConfiguration(MessageTransportProtocol.Tcp, port, MessageFormats.Rfc3164, MessageDelimiters.CrLf)).DeliverEvents(new[] { "one", "two" });
 
             Assert.True(result.IsSuccess);
             using (var client = await accepted)
@@ -69,9 +69,8 @@ namespace EventsFeederImporter.Tests
             }
             listener.Stop();
 
-            var closed = SyslogChannel(Syslog(MessageTransportProtocol.Tcp, port, MessageFormats.Rfc3164, MessageDelimiters.CrLf));
-            var refused = closed.DeliverEvents(new[] { "lost" });
-            Assert.False(refused.IsSuccess);
+            var closed = CreateSyslogChannel(SyslogConfiguration(MessageTransportProtocol.Tcp, port, MessageFormats.Rfc3164, MessageDelimiters.CrLf));
+            Assert.False(closed.DeliverEvents(new[] { "lost" }).IsSuccess);
             // Five failed batches in a row suspend the channel: the sixth is not even tried.
             for (var i = 0; i < 4; i++)
                 closed.DeliverEvents(new[] { "lost" });
@@ -97,12 +96,12 @@ namespace EventsFeederImporter.Tests
                 }
             });
 
-            var configuration = Syslog(MessageTransportProtocol.Tcp, port, MessageFormats.Rfc5424, MessageDelimiters.Null);
+            var configuration = SyslogConfiguration(MessageTransportProtocol.Tcp, port, MessageFormats.Rfc5424, MessageDelimiters.Null);
             configuration.SecureProtocols = new[] { SecurityProtocols.Tls12 };
             configuration.CertLoadSource = SyslogCertificateLoadSource.File;
             configuration.ClientCertificateLocation = Path.Combine(certs, "client.pfx");
             configuration.ClientCertificatePassword = "standin";
-            var result = SyslogChannel(configuration).DeliverEvents(new[] { "secret event" });
+            var result = CreateSyslogChannel(configuration).DeliverEvents(new[] { "secret event" });
 
             Assert.True(result.IsSuccess, result.Exception?.Message);
             Assert.EndsWith(" - secret event\0", await received);

@@ -134,8 +134,7 @@ namespace EventsFeederImporter.Tests
             var extractor = new MessageEventsExtractor();
             var text = Encoding.UTF8.GetBytes("l1\r\nl2\n\nl3");
 
-            var gzip = extractor.GetEventsFromMessage(new Message(new GZipCompressor().Compress(text)));
-            Assert.Equal(new[] { "l1", "l2", "l3" }, gzip.Events);
+            Assert.Equal(new[] { "l1", "l2", "l3" }, extractor.GetEventsFromMessage(new Message(new GZipCompressor().Compress(text))).Events);
 
             var deflated = new Message(new DeflateCompressor().Compress(text));
             deflated.UserProperties["X-Content-Encoding"] = "deflate";
